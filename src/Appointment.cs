@@ -522,12 +522,11 @@ namespace Renmera.Office.Data
           conn.Open();
 
           DateTime dtStart = DateTime.MinValue;
-          // The details times were formatted with OfficeDateTimeFormat but are parsed here with
-          // DateTimeFormat. If the two formats differ, both stay MinValue and the slot range no
-          // longer fits the appointment.
-          DateTime.TryParseExact(details.StartPoint, OfficeDBConnection.DateTimeFormat, null, DateTimeStyles.None, out dtStart);
+          // The details times were formatted with OfficeDateTimeFormat, so they are parsed back
+          // with it.
+          DateTime.TryParseExact(details.StartPoint, OfficeDBConnection.OfficeDateTimeFormat, null, DateTimeStyles.None, out dtStart);
           DateTime dtEnd = DateTime.MinValue;
-          DateTime.TryParseExact(details.EndPoint, OfficeDBConnection.DateTimeFormat, null, DateTimeStyles.None, out dtEnd);
+          DateTime.TryParseExact(details.EndPoint, OfficeDBConnection.OfficeDateTimeFormat, null, DateTimeStyles.None, out dtEnd);
 
           // Slots are freed before the appointment row is deleted. They are matched by clinic,
           // doctor, type description and a START_POINT from the appointment start to its end

@@ -23,6 +23,12 @@ namespace Renmera.Office.Data.Tests
             return Guid.NewGuid().ToString("N").Substring(0, 8).ToUpperInvariant();
         }
 
+        /// <summary>A positive id that no other test uses.</summary>
+        public static int Id()
+        {
+            return BitConverter.ToInt32(Guid.NewGuid().ToByteArray(), 0) & 0x3FFFFFFF;
+        }
+
         /// <summary>Runs the statement with the values as @P0, @P1, ...; returns the rows changed.</summary>
         public static int Exec(string sql, params object[] values)
         {
