@@ -473,10 +473,11 @@ namespace Renmera.Office.Data
             {
                 smtpServerName = GetHIServiceConfiguration("SMTPSERVER") ?? "";
                 string strPort = GetHIServiceConfiguration("SMTPSERVERPORT") ?? "";
-                // If parsing fails, TryParse sets the port to 0, not 25, and the result is not
+                // A value that does not parse leaves the port at 25, and the result is not
                 // changed.
-                if (Int32.TryParse(strPort, out smtpServerPort))
+                if (Int32.TryParse(strPort, out int parsedPort))
                 {
+                    smtpServerPort = parsedPort;
                     result = true;
                 }
 
