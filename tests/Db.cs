@@ -32,22 +32,17 @@ namespace Renmera.Office.Data.Tests
         /// <summary>Runs the statement with the values as @P0, @P1, ...; returns the rows changed.</summary>
         public static int Exec(string sql, params object[] values)
         {
-            using (DbConnection conn = OfficeDBConnection.OfficeDBConnectionFactory())
-            {
-                conn.Open();
-                using (DbCommand cmd = OfficeDBConnection.getPatientsCommand(sql, conn))
-                {
-                    for (int i = 0; i < values.Length; i++)
-                    {
-                        cmd.AddParameter("P" + i, values[i]);
-                    }
-                    return cmd.ExecuteNonQuery();
-                }
-            }
+            return Run(sql, values, cmd => cmd.ExecuteNonQuery());
         }
 
         /// <summary>The first column of the first row, or null.</summary>
         public static object Scalar(string sql, params object[] values)
+        {
+            object value = Run(sql, values, cmd => cmd.ExecuteScalar());
+            return value is DBNull ? null : value;
+        }
+
+        private static T Run<T>(string sql, object[] values, Func<DbCommand, T> run)
         {
             using (DbConnection conn = OfficeDBConnection.OfficeDBConnectionFactory())
             {
@@ -58,8 +53,7 @@ namespace Renmera.Office.Data.Tests
                     {
                         cmd.AddParameter("P" + i, values[i]);
                     }
-                    object value = cmd.ExecuteScalar();
-                    return value is DBNull ? null : value;
+                    return run(cmd);
                 }
             }
         }
