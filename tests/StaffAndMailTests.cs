@@ -46,7 +46,7 @@ namespace Renmera.Office.Data.Tests
             Assert.Equal(0, active.Single(s => s.SessionId == portless.SessionId).Port);
             Assert.DoesNotContain(WSSessionRepository.getSessions(DateTime.Now.AddMinutes(1)), s => s.SessionId == session.SessionId);
 
-            DateTime later = DateTime.Now.AddMinutes(30).Date.AddHours(DateTime.Now.AddMinutes(30).Hour);
+            DateTime later = DateTime.Today.AddDays(1);
             Assert.True(WSSessionRepository.updateSessionActivity(session.SessionId, DateTime.Now.AddMinutes(-1), later));
             Assert.Equal(later, WSSessionRepository.getSessions(DateTime.Now).Single(s => s.SessionId == session.SessionId).LastActivity);
 
