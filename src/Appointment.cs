@@ -234,8 +234,8 @@ namespace Renmera.Office.Data
         }
 
         // Free slots are added to the count only when no status filter is given, or when the
-        // status is two spaces. Any other status counts only booked appointments.
-        if (string.IsNullOrEmpty(status) || status.ToUpper().Equals("  "))
+        // status is AV. Any other status counts only booked appointments.
+        if (string.IsNullOrEmpty(status) || status.ToUpper().Equals("AV"))
         {
           sql = "SELECT COUNT(*) CNT";
           sql += Appointment.GetApptSlotsFromWhereSqlClause(startdate, enddate, typeid, doctorid);
@@ -988,7 +988,7 @@ namespace Renmera.Office.Data
                           Id = reader.GetInt32(idxId),
                           PatientId = reader.GetInt32(idxPatientId),
                           DoctorId = reader.GetString(idxDoctorId),
-                          RecallDue = reader.GetString(idxRecallDue),
+                          RecallDue = reader.GetDateTime(idxRecallDue).ToString(OfficeDBConnection.OfficeDateTimeFormat),
                           Reason = reader.GetString(idxReason),
                           FirstName = reader.GetString(idxFirstName),
                           LastName = reader.GetString(idxLastName),

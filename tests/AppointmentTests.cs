@@ -114,7 +114,7 @@ namespace Renmera.Office.Data.Tests
         }
 
         [Fact]
-        public void AvailableListsFreeSlotsAndTheCountAddsThemWithoutStatus()
+        public void AvailableListsFreeSlotsAndTheCountAddsThemWithoutStatusOrUnderAV()
         {
             var roster = new Roster();
             int booked = roster.Book("20270301090000", "20270301091500");
@@ -130,7 +130,7 @@ namespace Renmera.Office.Data.Tests
 
             Assert.Equal(3, Appointment.GetAppointmentCount(0, "", "", 0, "", 0, roster.Doctor));
             Assert.Equal(1, Appointment.GetAppointmentCount(0, "", "", 0, "CU", 0, roster.Doctor));
-            Assert.Equal(0, Appointment.GetAppointmentCount(0, "", "", 0, "AV", 0, roster.Doctor));
+            Assert.Equal(2, Appointment.GetAppointmentCount(0, "", "", 0, "AV", 0, roster.Doctor));
             Assert.Equal(1, Appointment.GetAppointmentCount((uint)booked, "", "", 0, "CU", 0, ""));
         }
 
@@ -184,14 +184,16 @@ namespace Renmera.Office.Data.Tests
         {
             var roster = new Roster();
             int type = Db.Id(), due = Db.Id(), late = Db.Id();
+            DateTime dueAt = DateTime.Today.AddDays(3).AddHours(10);
             Db.Exec("INSERT INTO RECALL_TYPES (RECALL_TYPE_ID, RECALL_TYPE_DESCRIPTION, IS_ACTIVE) VALUES (@P0, 'Review', 'Y')", type);
             Db.Exec("UPDATE PATIENTS SET HOME_ADDRESS_LINE_1 = 'Home', MAILING_ADDRESS_LINE_1 = 'Box 1', MAILING_SUBURB_TOWN = 'Town' WHERE PATIENT_ID = @P0", roster.PatientId);
-            Db.Exec("INSERT INTO RECALLS (RECALL_ID, PATIENT_ID, DOCTOR_CODE, RECALL_TYPE_ID, MATURITY_DATE, ON_GOING, NOTES) VALUES (@P0, @P1, @P2, @P3, @P4, 'Y', 'called')", due, roster.PatientId, roster.Doctor, type, DateTime.Now.AddDays(3));
+            Db.Exec("INSERT INTO RECALLS (RECALL_ID, PATIENT_ID, DOCTOR_CODE, RECALL_TYPE_ID, MATURITY_DATE, ON_GOING, NOTES) VALUES (@P0, @P1, @P2, @P3, @P4, 'Y', 'called')", due, roster.PatientId, roster.Doctor, type, dueAt);
             Db.Exec("INSERT INTO RECALLS (RECALL_ID, PATIENT_ID, DOCTOR_CODE, RECALL_TYPE_ID, MATURITY_DATE, ON_GOING) VALUES (@P0, @P1, @P2, @P3, @P4, 'Y')", late, roster.PatientId, roster.Doctor, type, DateTime.Now.AddDays(20));
             roster.Book("20270301090000", "20270301091500");
 
             Recalls recall = Appointment.GetRecalls().Single(r => r.PatientId == roster.PatientId);
             Assert.Equal(due, recall.Id);
+            Assert.Equal(dueAt.ToString("dd/MM/yyyy HH:mm:ss"), recall.RecallDue);
             Assert.Equal("Review", recall.Reason);
             Assert.Equal("Home", recall.AddressLine1);
             Assert.Equal("01/03/2027 09:00:00", recall.LastAppointmentTime);
