@@ -580,6 +580,8 @@ namespace Renmera.Office.Data
         return -1;
       }
 
+      // The appointment is stored under the clinic of the roster that was found.
+      bookingAppointmentDetails.ClinicCode = clinicCode;
       return AddAppointment(bookingAppointmentDetails);
     }
 
@@ -725,8 +727,7 @@ namespace Renmera.Office.Data
         using (DbCommand cmd = OfficeDBConnection.getPatientsCommand(sql, conn))
         {
           DbUtils.AddParameter(cmd, "DOCTORID", bookingAppointmentDetails.DoctorId);
-          // The clinic stored is the one sent with the request, not the one GetClinicCode found
-          // when checking the roster.
+          // ReserveAppointment has set the clinic to the one GetClinicCode found for the roster.
           DbUtils.AddParameter(cmd, "CLINICCODE", bookingAppointmentDetails.ClinicCode);
           // A null AppointmentSource becomes an empty string through Convert.ToString.
           DbUtils.AddParameter(cmd, "APPTSOURCE", Convert.ToString(bookingAppointmentDetails.AppointmentSource) ?? "");

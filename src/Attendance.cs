@@ -58,20 +58,19 @@ namespace Renmera.Office.Data
                 // Only the time of day is kept, placed on 1899-12-30, so a 14:05:30 start is
                 // stored as 1899-12-30 14:05:30.
                 DateTime time = new DateTime(1899, 12, 30, startTime.Hour, startTime.Minute, startTime.Second);
-                // Placeholder {4} is left unquoted so that the text "null" from GetReferralId
-                // lands as SQL NULL.
-                string sqlFormat = "INSERT INTO ATTENDANCES(ATTENDANCE_ID, PATIENT_ID, CLINIC_CODE, DOCTOR_CODE, ARRIVAL_DATE, APPOINTMENT_ID, APPOINTMENT_TIME, REFERRAL_ID ) VALUES ({0}, @PATIENTID, @CLINICCODE, @DOCTORID, '{1}', '{2}', '{3}', {4})";
+                // The referral id goes in as a parameter; a null one is stored as SQL NULL.
+                string sqlFormat = "INSERT INTO ATTENDANCES(ATTENDANCE_ID, PATIENT_ID, CLINIC_CODE, DOCTOR_CODE, ARRIVAL_DATE, APPOINTMENT_ID, APPOINTMENT_TIME, REFERRAL_ID ) VALUES ({0}, @PATIENTID, @CLINICCODE, @DOCTORID, '{1}', '{2}', '{3}', @REFERRALID)";
                 sql = string.Format(sqlFormat,
                     attendanceId,
                     arrivalDate.ToString(OfficeDBConnection.DateTimeFormat),
                     details.AppointmentId,
-                    time.ToString(OfficeDBConnection.DateTimeFormat),
-                    referralId);
+                    time.ToString(OfficeDBConnection.DateTimeFormat));
                 using (DbCommand command = OfficeDBConnection.getPatientsCommand(sql, connection))
                 {
                     command.AddParameter("PATIENTID", details.PatientId);
                     command.AddParameter("CLINICCODE", details.ClinicCode);
                     command.AddParameter("DOCTORID", details.DoctorId);
+                    command.AddParameter("REFERRALID", referralId);
                     command.ExecuteNonQuery();
                 }
                 // The appointment update runs on a separate connection after the insert, so a
@@ -88,8 +87,8 @@ namespace Renmera.Office.Data
         }
 
         /// <summary>
-        /// Returns the first non-null active referral for this patient and doctor, or the literal
-        /// text "null" when there is none.
+        /// Returns the first non-null active referral for this patient and doctor, or null when
+        /// there is none.
         /// </summary>
         private static string GetReferralId(AttendanceDetails details)
         {
@@ -116,9 +115,7 @@ namespace Renmera.Office.Data
                     }
                 }
             }
-            // This value is placed into the INSERT without quotes, so it has to stay exactly
-            // "null".
-            return "null";
+            return null;
         }
 
         /// <summary>

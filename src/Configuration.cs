@@ -398,10 +398,11 @@ namespace Renmera.Office.Data
                                 }
                                 setting.EmailReportTo = reader.GetString(reader.GetOrdinal("email_reports_to")) ?? "";
                                 setting.IntraMailReportTo = reader.GetString(reader.GetOrdinal("intramail_reports_to")) ?? "";
-                                // Trigger_Number and Trigger_Frequency_Setting have no null check,
-                                // so a null there throws.
-                                setting.TriggerNumber = reader.GetInt32(reader.GetOrdinal("Trigger_Number"));
-                                switch (reader.GetInt32(reader.GetOrdinal("Trigger_Frequency_Setting")))
+                                // A null trigger number reads as 0, and a null trigger frequency as ONCE.
+                                int ixTriggerNumber = reader.GetOrdinal("Trigger_Number");
+                                int ixTriggerFrequency = reader.GetOrdinal("Trigger_Frequency_Setting");
+                                setting.TriggerNumber = reader.IsDBNull(ixTriggerNumber) ? 0 : reader.GetInt32(ixTriggerNumber);
+                                switch (reader.IsDBNull(ixTriggerFrequency) ? 0 : reader.GetInt32(ixTriggerFrequency))
                                 {
                                     case 0:
                                         setting.TriggerFrequency = BatchFrequency.ONCE;
@@ -490,6 +491,7 @@ namespace Renmera.Office.Data
             {
                 smtpServerName = "";
                 smtpServerPort = 25;
+                result = false;
             }
            
             return result;

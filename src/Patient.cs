@@ -527,10 +527,12 @@ namespace Renmera.Office.Data
             if (!String.IsNullOrEmpty(PatientDetails.Dob))
             {
                 DateTime tempDob;
-                DateTime.TryParseExact(PatientDetails.Dob, OfficeDBConnection.RequestFriendlyDateTimeFormat, null, System.Globalization.DateTimeStyles.None, out tempDob);
-
-                sb.AppendLine(string.Format("DATE_OF_BIRTH='{0}',", tempDob.ToString(OfficeDBConnection.DateTimeFormat)));
-                count++;
+                // A Dob that does not parse leaves DATE_OF_BIRTH as it is.
+                if (DateTime.TryParseExact(PatientDetails.Dob, OfficeDBConnection.RequestFriendlyDateTimeFormat, null, System.Globalization.DateTimeStyles.None, out tempDob))
+                {
+                    sb.AppendLine(string.Format("DATE_OF_BIRTH='{0}',", tempDob.ToString(OfficeDBConnection.DateTimeFormat)));
+                    count++;
+                }
             }
 
             // Gender and ClinicCode are tested only for null, so an empty string is still written.

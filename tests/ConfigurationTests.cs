@@ -138,6 +138,11 @@ namespace Renmera.Office.Data.Tests
             Assert.Equal(7, setting.TriggerNumber);
             Assert.Equal(BatchFrequency.DAILY, setting.TriggerFrequency);
 
+            Db.Exec("UPDATE HI_BATCH_VERIFICATION_SETTINGS SET TRIGGER_NUMBER = NULL, TRIGGER_FREQUENCY_SETTING = NULL");
+            setting = Configuration.GetIHIBatchVerifySetting();
+            Assert.Equal(0, setting.TriggerNumber);
+            Assert.Equal(BatchFrequency.ONCE, setting.TriggerFrequency);
+
             Configuration.SetIHIBatchVerifySettingLastRunDate();
             Assert.True(DateTime.Now - Configuration.GetIHIBatchVerifySetting().LastRunDate < TimeSpan.FromMinutes(1));
         }

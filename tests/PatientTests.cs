@@ -80,6 +80,8 @@ namespace Renmera.Office.Data.Tests
             Assert.Equal("1 Main St|2010|Town|Sam|0299|Ann", Db.Scalar("SELECT HOME_ADDRESS_LINE_1 || '|' || HOME_POSTCODE || '|' || MAILING_SUBURB_TOWN || '|' || NOK_NAME || '|' || HOME_PHONE || '|' || GIVEN_NAME FROM PATIENTS WHERE PATIENT_ID = @P0", id));
 
             Assert.False(Patient.UpdatePatientDetails(new PatientDetailsExt { PatientId = id, HomeAddess = new Address(), MailingAddess = new Address() }));
+            Assert.True(Patient.UpdatePatientDetails(new PatientDetailsExt { PatientId = id, Dob = "1980", Title = "Mr", HomeAddess = new Address(), MailingAddess = new Address() }));
+            Assert.Equal(new DateTime(1980, 1, 2), Db.Scalar("SELECT DATE_OF_BIRTH FROM PATIENTS WHERE PATIENT_ID = @P0", id));
             Assert.False(Patient.UpdatePatientDetails(new PatientDetailsExt { PatientId = -1, Title = "Mr", HomeAddess = new Address(), MailingAddess = new Address() }));
         }
 
