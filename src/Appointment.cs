@@ -844,20 +844,20 @@ namespace Renmera.Office.Data
 
             while (reader.Read())
             {
-              DateTime dtEnd2 = new DateTime();
-              DateTime dtStart2 = reader.GetDateTime(idxStartTime);
-              DateTime dtEnd3 = reader.GetDateTime(idxEndTime);
+              DateTime dtScheduleEnd = new DateTime();
+              DateTime dtStartTime = reader.GetDateTime(idxStartTime);
+              DateTime dtEndTime = reader.GetDateTime(idxEndTime);
               DateTime dtTarget = reader.GetDateTime(idxTargetDate);
               // The returned start and end times are only times of day. They are moved onto the
               // row's target date. A MinValue end leaves EndTime at the default DateTime.
-              if (dtEnd3 != DateTime.MinValue) {
-                dtEnd2 = dtTarget.Add(dtEnd3.TimeOfDay);
+              if (dtEndTime != DateTime.MinValue) {
+                dtScheduleEnd = dtTarget.Add(dtEndTime.TimeOfDay);
               }
 
               var s = new DataTransferObjects.Schedules
               {
-                StartTime = dtTarget.Add(dtStart2.TimeOfDay).ToString(OfficeDBConnection.OfficeDateTimeFormat),
-                EndTime = dtEnd2.ToString(OfficeDBConnection.OfficeDateTimeFormat),
+                StartTime = dtTarget.Add(dtStartTime.TimeOfDay).ToString(OfficeDBConnection.OfficeDateTimeFormat),
+                EndTime = dtScheduleEnd.ToString(OfficeDBConnection.OfficeDateTimeFormat),
                 ClinicCode = reader.GetString(idxClinicCode),
                 Interval = reader.GetInt32(idxInterval),
                 AppointmentActivityTypeId = reader.GetInt32(idxApptActivityTypeId),

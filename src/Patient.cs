@@ -187,8 +187,8 @@ namespace Renmera.Office.Data
                 }
                 else
                 {
-                    foreach (PatientHILite hiTempVar in tempHilist2)
-                        tempHilist.Add(hiTempVar);
+                    foreach (PatientHILite patientHILite in tempHilist2)
+                        tempHilist.Add(patientHILite);
                 }
             }
             return tempHilist;
@@ -212,8 +212,8 @@ namespace Renmera.Office.Data
                 }
                 else
                 {
-                    foreach (PatientHILite hiTempVar in tempHilist2)
-                        tempHilist.Add(hiTempVar);
+                    foreach (PatientHILite patientHILite in tempHilist2)
+                        tempHilist.Add(patientHILite);
                 }
             }
             return tempHilist;
