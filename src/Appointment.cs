@@ -516,7 +516,7 @@ namespace Renmera.Office.Data
       List<DataTransferObjects.AppointmentDetails> list = Appointment.GetAppointments(id, "", "", 0, "", 0, "");
       if (list.Count > 0)
       {
-        DataTransferObjects.AppointmentDetails details = (DataTransferObjects.AppointmentDetails)list.ToArray().GetValue(0);
+        DataTransferObjects.AppointmentDetails details = list[0];
         using (DbConnection conn = OfficeDBConnection.OfficeDBConnectionFactory())
         {
           conn.Open();

@@ -364,8 +364,7 @@ namespace Renmera.Office.Data
 
                 // The file number row is inserted on the same connection after the patient row,
                 // with no transaction around the two. If this insert fails, the patient row stays.
-                string fileno_sql = "";
-                fileno_sql = (string.Format("INSERT into PATIENT_FILE_NUMBERS(PATIENT_ID, CLINIC_CODE, FILE_NUMBER) VALUES ({0}, @CLINICCODE, @FILENUMBER)", patientId));
+                string fileno_sql = string.Format("INSERT into PATIENT_FILE_NUMBERS(PATIENT_ID, CLINIC_CODE, FILE_NUMBER) VALUES ({0}, @CLINICCODE, @FILENUMBER)", patientId);
 
                 using (var command = OfficeDBConnection.getPatientsCommand(fileno_sql, conn))
                 {
